@@ -343,5 +343,15 @@ namespace RendaVia
             }
             catch (Exception e) { Log.LogWarning("[TechCrosshair] 预热第 " + i + " 张失败：" + e.GetType().Name); }
         }
+
+        // 预热协程：每帧烤一张特效贴图，避免启动卡顿
+        System.Collections.IEnumerator WarmupFx()
+        {
+            for (int i = 0; i <= 17; i++)
+            {
+                WarmupOne(i);
+                yield return null;
+            }
+        }
     }
 }

@@ -702,5 +702,13 @@ namespace RendaVia
             };
             return 1;
         }
+
+        // 执行按钮动作期间举起 applying，抛异常也会放下
+        private void apply_(Action a)
+        {
+            applying = true;
+            try { a(); }
+            finally { applying = false; }
+        }
     }
 }

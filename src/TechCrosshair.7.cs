@@ -343,6 +343,30 @@ namespace RendaVia
             catch { }
         }
 
+        /// <summary>
+        /// 一枚硬币的追踪槽：就地复用，不会重新分配。
+        /// </summary>
+        internal class CoinTrack
+        {
+            public readonly float Scale;     // 构造时给定的行参数
+            public readonly Color Tint;
+            public readonly bool Alt;
+            public bool Alive;
+            public GameObject Obj;
+            public Rigidbody Rb;
+            public float Life;               // 绑定后经过的秒数
+            public bool WasShot;
+            public bool Landed;
+            public float Still;              // 静止累计秒数
+
+            public CoinTrack(float scale, Color tint, bool alt)
+            {
+                Scale = scale;
+                Tint = tint;
+                Alt = alt;
+            }
+        }
+
         private static TechCrosshair.CoinTrack FindTrack(GameObject go)
         {
             // Linear scan of the three fixed slots; only a live slot holding the same object

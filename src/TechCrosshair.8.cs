@@ -25,10 +25,6 @@ namespace RendaVia
     public partial class TechCrosshair : BaseUnityPlugin
     {
         // === 预览面板 ===
-        bool pvBuilt;
-        GameObject pvGo;
-        RectTransform pvRt;
-        Text pvTitle;
         /// <summary>
         /// The nine-slot arrays are indexed in step with PV_KEYS, so slot i always belongs to cell
         /// i of the row-major 3×3 grid.
@@ -38,23 +34,6 @@ namespace RendaVia
         RawImage[] pvIco = new RawImage[9];
         Text[] pvLbl = new Text[9];
         Text[] pvLbl2 = new Text[9];
-        // v2.8.0：硬币标记预览行（贴在预览框下方）
-        RawImage pvCoinBg, pvCoinIco;
-        RectTransform pvCoinBgRt;
-        Text pvCoinName, pvCoinSub;
-        /// <summary>
-        /// Null until the first SetPreview call, and UpdatePreviewPanel treats null as "revolver".
-        /// </summary>
-        string previewKey;
-
-        /// <summary>
-        /// These three arrays run in parallel. The key is passed to GetTexture and CurrentColor,
-        /// and the two strings are the large and small labels of the same cell.
-        /// </summary>
-        static readonly string[] PV_KEYS = { "revolver", "shotgun", "nailgun", "railcannon", "rocket", "hammer", "arm", "sawblade", "default" };
-        static readonly string[] PV_NAMES = { "左轮", "霰弹枪", "钉刺枪", "电锯 / 磁轨炮", "火箭 / 藤壶", "大锤", "肘部 / 抓钩", "链锯刃", "默认" };
-        static readonly string[] PV_SUB = { "Revolver", "Shotgun", "Nailgun", "RailcannonSaw", "RocketRevolver", "Hammer", "Arm", "SawBlade", "Default" };
-
 
         /// <summary>
         /// Creates the objects only and sets their anchors. Every size, position and colour that

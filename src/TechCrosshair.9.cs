@@ -91,6 +91,20 @@ namespace RendaVia
         }
 
         /// <summary>
+        /// 图片任务：主线程与后台线程共用，ready 最后由后台置位。
+        /// </summary>
+        private class ImgJob
+        {
+            public string name;
+            public bool failed;
+            public string err;
+            public volatile bool ready;
+            public Color[] buf;
+            public int w, h;
+            public bool plate;
+        }
+
+        /// <summary>
         /// Records a finished, failed job so the next TakeImageTex call marks the key bad and logs
         /// the reason.
         /// </summary>
@@ -1025,6 +1039,94 @@ namespace RendaVia
                 ctx.Line(cx, cy + d, cx - d, cy, 2f, c2);
                 ctx.Line(cx - d, cy, cx, cy - d, 2f, c2);
             }
+        }
+
+        private static void DrawRocket(Ctx ctx, float cx, float cy, Color c, Color c2, int v)
+        {
+            // Six 40° arcs on radius 36 around a faint inner ring at 22, with four glow spikes on
+            // the axes from 42 to 52 like a blast front.
+            for (int i = 0; i < 6; i++)
+            {
+                float s = i * 60f + 10f;
+                ctx.Arc(cx, cy, 36f, 3f, s, s + 40f, c);
+            }
+            Color inner = c;
+            inner.a = 0.5f;
+            ctx.Circle(cx, cy, 22f, 1.6f, inner);
+            for (int i = 0; i < 4; i++)
+            {
+                float ang = i * 90f * Mathf.Deg2Rad;
+                float dx = Mathf.Cos(ang);
+                float dy = -Mathf.Sin(ang);
+                GlowLine(ctx, cx + dx * 42f, cy + dy * 42f, cx + dx * 52f, cy + dy * 52f, 2.4f, c);
+            }
+            // Variation 1 or higher adds a second inner ring of eight 30° arcs at radius 14.
+            if (v >= 1)
+            {
+                Color burst = c2;
+                burst.a = 0.6f;
+                for (int i = 0; i < 8; i++)
+                {
+                    float s = i * 45f + 7f;
+                    ctx.Arc(cx, cy, 14f, 1.4f, s, s + 30f, burst);
+                }
+            }
+        }
+
+        private static void DrawArm(Ctx ctx, float cx, float cy, Color c, Color c2, int v)
+        {
+            // Right: a hook, a glow stem at x + 22 from y - 20 down to y + 8 that bends back left
+            // through the lower half circle of radius 8 and ends in a short barb. Build draws no
+            // centre dot for this shape.
+            GlowLine(ctx, cx + 22f, cy - 20f, cx + 22f, cy + 8f, 2.4f, c);
+            ctx.Arc(cx + 14f, cy + 8f, 8f, 2.4f, 180f, 360f, c);
+            ctx.Line(cx + 6f, cy + 8f, cx + 6f, cy + 2f, 2.4f, c);
+            // Left: a cross of two glow diagonals centred 18 px left of the centre.
+            GlowLine(ctx, cx - 26f, cy - 8f, cx - 10f, cy + 8f, 2.4f, c);
+            GlowLine(ctx, cx - 26f, cy + 8f, cx - 10f, cy - 8f, 2.4f, c);
+            // Variation 1 or higher adds two faint 80° arcs at radius 36, one on each side.
+            if (v >= 1)
+            {
+                Color side = c2;
+                side.a = 0.45f;
+                ArcRing(ctx, cx, cy, 36f, 1.4f, -40f, 40f, side);
+                ctx.Arc(cx, cy, 36f, 1.4f, 140f, 220f, side);
+            }
+        }
+
+        private static void DrawHammer(Ctx ctx, float cx, float cy, Color c, Color c2, int v)
+        {
+            // v is not used: one shape only. A spiral of short strokes winds 1.5 turns outward
+            // from radius 12 to 42 around a solid disc of radius 6 in the secondary colour.
+            float lx = 0f;
+            float ly = 0f;
+            for (int i = 0; i <= 48; i++)
+            {
+                float t = i / 48f;
+                float ang = t * 540f * Mathf.Deg2Rad;
+                float r = 12f + 30f * t;
+                float x = cx + Mathf.Cos(ang) * r;
+                float y = cy - Mathf.Sin(ang) * r;
+                if (i > 0) ctx.Line(lx, ly, x, y, 2.4f, c);
+                lx = x;
+                ly = y;
+            }
+            Color halo = c;
+            halo.a = 0.3f;
+            ctx.Circle(cx, cy, 48f, 1.2f, halo);
+            ctx.Disc(cx, cy, 6f, c2);
+        }
+
+        private static void DrawDefault(Ctx ctx, float cx, float cy, Color c, Color c2, int v)
+        {
+            // v is not used: the classic cross, four glow arms from 8 to 26 px with an open
+            // centre.
+            float gap = 8f;
+            float len = 26f;
+            GlowLine(ctx, cx - len, cy, cx - gap, cy, 2.6f, c);
+            GlowLine(ctx, cx + gap, cy, cx + len, cy, 2.6f, c);
+            GlowLine(ctx, cx, cy - len, cx, cy - gap, 2.6f, c);
+            GlowLine(ctx, cx, cy + gap, cx, cy + len, 2.6f, c);
         }
     }
 }

@@ -8,6 +8,7 @@
  * defaults when no window is found.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using HarmonyLib;
@@ -84,6 +85,7 @@ namespace RendaVia
         static float kick;
         static bool fxOn;
         static float rainbowPhase;
+        bool on;                     // 准心开关（F7 / 面板）
 
         // ---- 配置 ----
         ConfigEntry<bool>  CfgEnabled;
@@ -155,13 +157,21 @@ namespace RendaVia
         float nextNm;
         int hpZeroHits;
         bool nmLogged;
+        float hpRatio = 1f;          // 首次读到血量前按满血算
 
         bool shareCodeOk;
         bool syncingPanel;
+        bool applying;               // 按钮动作执行中，期间的按下直接丢弃
+        string shareCodeText, shareCodeMsg;
+        // 面板同步闭包：把配置值推回面板控件
+        readonly List<Action> panelSync = new List<Action>();
+        readonly List<BoolField> pendingReset = new List<BoolField>();
         PluginConfig.API.Fields.StringField shareField;
         ConfigHeader shareMsgHeader;
 
         Assembly gameAsm;
+        // 补丁实例，ID 即插件 GUID
+        readonly Harmony harmony = new Harmony(((BepInPlugin)Attribute.GetCustomAttribute(typeof(TechCrosshair), typeof(BepInPlugin))).GUID);
         Type gunType;
         object gun;
         FieldInfo fWeapon, fSlot, fVar;
@@ -191,7 +201,7 @@ namespace RendaVia
         bool pvOldVisible;
 
         string lastWeaponName;
-        string lastLogKey;
+        readonly Dictionary<int, string> goKeyCache = new Dictionary<int, string>();   // 武器物体 ID → 准心键
 
         // ---- HUD 元素 ----
         GameObject hudGo;
@@ -201,6 +211,9 @@ namespace RendaVia
         RawImage crossImg, ringImg;
         RectTransform crossRt, ringRt;
         Texture2D shownTex;
+        // 贴图 / Sprite 缓存，按键复用
+        readonly Dictionary<string, Texture2D> texCache = new Dictionary<string, Texture2D>();
+        readonly Dictionary<string, Sprite> spriteCache = new Dictionary<string, Sprite>();
 
         // ---- 命中反馈 / Hit-marker ----
         RawImage hitMarkImg, spreadImg;
@@ -215,6 +228,16 @@ namespace RendaVia
         // ---- 投币条 / Coin throw bar ----
         GameObject coinGo;
         RectTransform coinRt;
+        // 每行一套图层，下标即行号
+        readonly RawImage[] coinGlow = new RawImage[COIN_ROWS], coinBg = new RawImage[COIN_ROWS], coinCells = new RawImage[COIN_ROWS],
+            coinZone = new RawImage[COIN_ROWS], coinShine = new RawImage[COIN_ROWS], coinHead = new RawImage[COIN_ROWS],
+            coinCapL = new RawImage[COIN_ROWS], coinCapR = new RawImage[COIN_ROWS], coinPip = new RawImage[COIN_ROWS], coinTip = new RawImage[COIN_ROWS];
+        readonly Image[] coinFill = new Image[COIN_ROWS];
+        readonly RectTransform[] coinGlowRt = new RectTransform[COIN_ROWS], coinBgRt = new RectTransform[COIN_ROWS], coinCellsRt = new RectTransform[COIN_ROWS],
+            coinZoneRt = new RectTransform[COIN_ROWS], coinFillRt = new RectTransform[COIN_ROWS], coinShineRt = new RectTransform[COIN_ROWS],
+            coinHeadRt = new RectTransform[COIN_ROWS], coinCapLRt = new RectTransform[COIN_ROWS], coinCapRRt = new RectTransform[COIN_ROWS],
+            coinPipRt = new RectTransform[COIN_ROWS], coinTipRt = new RectTransform[COIN_ROWS];
+        int coinStyleState = 1;      // 非 0：下次显示时套一次经典样式
 
         /// <summary>
         /// Static readonly, so it can only be assigned in the static constructor, which fills one
@@ -247,6 +270,9 @@ namespace RendaVia
         FieldInfo chgField;
         FieldInfo chgGate;
         float chgRetryAt;
+        float chgReadyAt = -1f;      // 满槽时刻，-1 = 未满
+        float chgDiv = 1f;
+        int chgCompId;
 
         // ---- 钉枪自转 / Nailgun spin ----
         static float nailSpinVel;
@@ -261,6 +287,7 @@ namespace RendaVia
         RawImage hitImg;
         RectTransform hitRt;
         bool hitWas;                 // 上一帧状态
+        float hitAt = -1f;           // 冲击环起始时刻，<0 = 无
 
         // ---- 时间停 / Time stop ----
         Type timeCtrlType;
@@ -324,6 +351,10 @@ namespace RendaVia
         float nextImgScan;
         Texture2D lastImgTex;
         string lastImgFile;
+        readonly Dictionary<string, string> imgMap = new Dictionary<string, string>();     // 文件夹里的文件名
+        readonly Dictionary<string, ImgJob> imgJobs = new Dictionary<string, ImgJob>();    // 后台生成中的图片
+        readonly HashSet<string> imgBad = new HashSet<string>();                           // 失败过的缓存键，不再重试
+        string imgPickMsg;
 
         static Action<bool> ac;
 
@@ -347,6 +378,11 @@ namespace RendaVia
         [DllImport("user32.dll")] static extern bool IsWindowVisible(IntPtr hWnd);
         [DllImport("user32.dll")] static extern bool GetClientRect(IntPtr hWnd, out WinRect r);
         [DllImport("user32.dll")] static extern int GetDpiForWindow(IntPtr hWnd);
+
+        // Win32 RECT 与 EnumWindows 回调
+        [StructLayout(LayoutKind.Sequential)]
+        struct WinRect { public int Left, Top, Right, Bottom; }
+        delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
 
         /// <summary>
         /// EnumWindows callback: returning true moves on to the next window, and returning false
