@@ -122,13 +122,15 @@ public class EnemyIdentifier : MonoBehaviour
     }
 }
 
+// 硬币：被打中后碎掉，不再更新 / coin: once shot it breaks on its next update
 public class Coin : MonoBehaviour
 {
     public bool shot;
 
     void Update()
     {
-        CoinUpdate();
+        if (shot) Destroy(gameObject);
+        else CoinUpdate();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
