@@ -13,12 +13,6 @@ namespace TechCrosshair.Tests
 {
     public class JobTests : World
     {
-        void Until(Func<bool> done, int frames = 300)
-        {
-            for (int i = 0; i < frames && !done(); i++) Do("frames 1");
-            Assert.True(done(), Log.Substring(Math.Max(0, Log.Length - 600)));
-        }
-
         [Fact]
         public void J01_StartUp()
         {
