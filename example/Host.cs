@@ -58,8 +58,9 @@ namespace TechCrosshairExample
             string path = Environment.GetEnvironmentVariable("PATH") ?? "";
             if (stubs != null && !path.StartsWith(stubs + Path.PathSeparator))
                 Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
-            // 上一个世界的补丁全部撤掉，引擎清空
-            new Harmony("host").UnpatchAll();
+            // 上一个世界的补丁按主人全部撤掉（不按补丁方法查找，各世界的插件副本共用一个模块号），引擎清空
+            Harmony sweeper = new Harmony("host");
+            foreach (MethodBase m in Harmony.GetAllPatchedMethods().ToList()) sweeper.Unpatch(m, HarmonyPatchType.All, "*");
             EngineHost.Reset();
             Root = Path.GetFullPath(root);
             Paths.BepInExRootPath = Root;
@@ -154,8 +155,16 @@ namespace TechCrosshairExample
 
         public string Weapon(string key, int variation)
         {
-            if (!weapons.TryGetValue(key, out GameObject go)) return "no weapon " + key;
+            GameObject go = null;
+            if (key != "none" && !weapons.TryGetValue(key, out go)) return "no weapon " + key;
             if (held != null) weapons[held].SetActive(false);
+            // none = 收起武器，GunControl 手里空着 / puts the weapon away
+            if (key == "none")
+            {
+                held = null;
+                gun.currentWeapon = null;
+                return "holding none";
+            }
             go.SetActive(true);
             held = key;
             gun.currentWeapon = go;
@@ -166,6 +175,7 @@ namespace TechCrosshairExample
 
         public string Fire()
         {
+            if (held == null) return "no weapon held";
             GameObject go = weapons[held];
             if (go.GetComponent<Revolver>() is Revolver r) r.Shoot();
             else if (go.GetComponent<Shotgun>() is Shotgun s) s.Shoot();
@@ -182,6 +192,7 @@ namespace TechCrosshairExample
         /// </summary>
         public string Charge(float x)
         {
+            if (held == null) return "no weapon held";
             GameObject go = weapons[held];
             if (go.GetComponent<Revolver>() is Revolver r) { r.pierceCharge = 100f * x; r.chargingPierce = x > 0f; }
             else if (go.GetComponent<Shotgun>() is Shotgun s) s.primaryCharge = 3f * x;

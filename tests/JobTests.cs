@@ -45,6 +45,10 @@ namespace TechCrosshair.Tests
             Assert.NotEqual(plain, Px("Cross"));
             Do("screen 1920 2160", "frames 1");
             Near(394.8, Rt("Cross").sizeDelta.x);
+            Do("weapon none", "frames 2");
+            Assert.Null(Layer("Cross"));
+            Do("weapon shotgun", "frames 1");
+            Assert.NotNull(Layer("Cross"));
             Do("pause", "frames 1");
             Assert.Null(Layer("Cross"));
             Do("resume", "set weapon_shotgun false", "frames 1");
