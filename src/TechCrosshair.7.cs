@@ -609,9 +609,10 @@ namespace RendaVia
             if (CfgKey.Value.MainKey != KeyCode.None && Input.GetKeyDown(CfgKey.Value.MainKey))
             {
                 // The hotkey flips the local flag and also writes it to CfgEnabled, which saves
-                // the toggle to the config entry.
+                // the toggle to the config entry; SyncPanel then shows it on the Enabled switch.
                 on = !on;
                 CfgEnabled.Value = on;
+                SyncPanel();
                 Log.LogInfo(on ? "[TechCrosshair] 自定义准心已开启" : "[TechCrosshair] 自定义准心已关闭");
             }
             // 游戏类型可能晚一些才注册，没找到就继续重试

@@ -747,7 +747,7 @@ namespace RendaVia
         /// <summary>
         /// Forces a rescan. If the configured file is not among the folder's files, it switches to
         /// the first file in sorted order and turns image mode on, or clears the choice when the
-        /// folder is empty. It then rebuilds the textures and the header.
+        /// folder is empty. It then rebuilds the textures and syncs the panel, header included.
         /// </summary>
         void RefreshImages()
         {
@@ -763,7 +763,7 @@ namespace RendaVia
             }
             RefreshCrosshairTextures();
             imgPickMsg = files.Count > 0 ? "已刷新，找到 " + files.Count + " 张" : "文件夹是空的";
-            SyncImageHeader();
+            SyncPanel();
             Log.LogInfo("[TechCrosshair] 图片列表刷新：" + files.Count + " 张，当前=" + (CfgImgFile.Value ?? ""));
         }
 

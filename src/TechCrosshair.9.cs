@@ -53,11 +53,11 @@ namespace RendaVia
             int next = (current + 1) % files.Count;
             CfgImgFile.Value = files[next];
             // Choosing a file also switches image mode on, and the textures are refreshed before
-            // the header shows the new message.
+            // the panel shows the switch and the header's new message.
             CfgImgOn.Value = true;
             RefreshCrosshairTextures();
             imgPickMsg = "切换到第 " + (next + 1) + "/" + files.Count + " 张";
-            SyncImageHeader();
+            SyncPanel();
         }
 
         /// <summary>

@@ -61,7 +61,10 @@ namespace TechCrosshair.Tests
             Do("frames 2", "key F7", "frames 1");
             Assert.Null(Layer("Cross"));
             Assert.Contains("启用准心 = false", Cfg);
-            Do("set enabled true", "frames 1");
+            Assert.Contains("enabled = false", PanelLine("BoolField enabled "));
+            Do("key F7", "frames 1");
+            Assert.Contains("enabled = true", PanelLine("BoolField enabled "));
+            Do("key F7", "frames 1", "set enabled true", "frames 1");
             Assert.NotNull(Layer("Cross"));
             Assert.Contains("启用准心 = true", Cfg);
             Do("set togglekey F8", "key F7", "frames 1");
@@ -285,6 +288,7 @@ namespace TechCrosshair.Tests
             Do("frames 2");
             int builtin = Px("Cross");
             Do("press imgrefresh");
+            Assert.Contains("imgon = true", PanelLine("BoolField imgon "));
             Until(() => Log.Contains("已载入自定义准心：plain.png"));
             Do("frames 1");
             Assert.Equal(Rgb(Color.white), Rgb(Layer("Cross").color));
@@ -298,6 +302,8 @@ namespace TechCrosshair.Tests
             Until(() => Log.Contains("已载入自定义准心：shotgun.png"));
             Do("weapon revolver", "set imgon false", "frames 1");
             Assert.Equal(builtin, Px("Cross"));
+            Do("press imgnext");
+            Assert.Contains("imgon = true", PanelLine("BoolField imgon "));
         }
 
         [Fact]
