@@ -471,9 +471,11 @@ namespace RendaVia
             string cacheKey = "w_" + key + "_" + (CfgDot.Value ? "d" : "n") + "_" + VariationIndex() + "_t" + CfgThickness.Value + "_o" + (CfgOutline.Value ? CfgOutlineW.Value.ToString() : "0");
             Texture2D tex;
             if (texCache.TryGetValue(cacheKey, out tex) && tex != null) return tex;
-            // Once the cache, image entries included, holds CHARGE_STEPS entries, every other
-            // built-in texture is destroyed before a new one is built.
-            if (texCache.Count >= CHARGE_STEPS) EvictCrosshairTextures(cacheKey);
+            // Once the cache holds CHARGE_STEPS built-in "w_" shapes (effect and image entries
+            // not counted), every other built-in texture is destroyed before a new one is built.
+            int shapes = 0;
+            foreach (string k in texCache.Keys) if (k.StartsWith("w_")) shapes++;
+            if (shapes >= CHARGE_STEPS) EvictCrosshairTextures(cacheKey);
             tex = Build(key, Color.white);
             texCache[cacheKey] = tex;
             return tex;

@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Linq;
 using PluginConfig.API;
+using TechCrosshairExample;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -316,10 +317,17 @@ namespace TechCrosshair.Tests
         [Fact]
         public void J20_PreviewPanel()
         {
-            Do("frames 2", "set previewcross true", "frames 2");
+            Do("frames 30", "set previewcross true", "frames 5");
             Assert.NotNull(Layer("TechCrosshairPreviewPanel"));
             Assert.Equal(CursorLockMode.None, Cursor.lockState);
             Assert.True(Cursor.visible);
+            // 九格图标都是活贴图，且没变化的一帧里不重建 / live icons, not rebuilt on a quiet frame
+            Texture[] Icons() => H.Layers().Where(g => g.name == "Icon").Select(Host.LayerTexture).ToArray();
+            Texture[] icons = Icons();
+            Do("frames 1");
+            Assert.Equal(9, icons.Length);
+            Assert.All(icons, t => Assert.True(t));
+            Assert.Equal(icons, Icons());
             Do("click 1848 560", "frames 30");
             Assert.Contains("预览切换 → rocket", Log);
             Near(210, Rt("Cross").sizeDelta.x);
