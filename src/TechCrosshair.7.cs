@@ -535,7 +535,8 @@ namespace RendaVia
                         bool groundHit = false;
                         try { groundHit = Physics.Raycast(p, Vector3.down, 0.55f, -1, QueryTriggerInteraction.Ignore); } catch { }
                         bool overlap = false;
-                        try { overlap = Physics.CheckSphere(p, 0.30f, -1, QueryTriggerInteraction.Ignore); } catch { }
+                        // 球形检测跳过硬币自身的碰撞体 / the coin's own colliders are not ground contact
+                        try { foreach (Collider c in Physics.OverlapSphere(p, 0.30f, -1, QueryTriggerInteraction.Ignore)) if (c.attachedRigidbody != t.Rb) overlap = true; } catch { }
                         float vy = t.Rb.velocity.y;
                         float speed = t.Rb.velocity.sqrMagnitude;
                         // 静止近似落地：刚停下速度几乎为 0 也算落地

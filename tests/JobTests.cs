@@ -191,6 +191,11 @@ namespace TechCrosshair.Tests
             Near(1, ((Image)Layer("Seg0")).fillAmount);
             Do("frames 40");
             Assert.Null(Layer("Seg0"));
+            // 几乎竖直上抛：顶点附近很慢，但硬币自身的碰撞体不算落地 / a coin thrown nearly straight up is not landed at its peak
+            Do("set coinland true", "coin");
+            ((Coin)UnityEngine.Object.FindObjectsOfType(typeof(Coin)).Last()).gameObject.GetComponent<Rigidbody>().velocity = new Vector3(0f, 7f, 1f);
+            Do("frames 50");
+            Near(50 / 60.0 / 1.4, ((Image)Layer("Seg0")).fillAmount);
         }
 
         [Fact]

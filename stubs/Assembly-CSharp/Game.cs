@@ -33,6 +33,7 @@ public class Revolver : MonoBehaviour
         go.transform.position = eye + new Vector3(0f, 0f, 1f);
         Rigidbody rb = go.AddComponent<Rigidbody>();
         rb.velocity = new Vector3(0f, 7f, 8f);
+        go.AddComponent<Collider>();
         go.AddComponent<Coin>();
         coin = go;
     }

@@ -248,6 +248,24 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
     }
 
+    /// <summary>Solid part of an object, a point at its position; the ground plane's one has no object.</summary>
+    public class Collider : Component
+    {
+        /// <summary>The Rigidbody on this object or its nearest parent.</summary>
+        public Rigidbody attachedRigidbody
+        {
+            get
+            {
+                for (Transform t = go?.transform; t != null; t = t.parent)
+                {
+                    Rigidbody rb = t.gameObject.GetComponent<Rigidbody>();
+                    if (rb != null) return rb;
+                }
+                return null;
+            }
+        }
+    }
+
     /// <summary>
     /// The host's side of the stand-in engine: the start program and tests reset the world,
     /// step frames and feed input through here.

@@ -92,9 +92,12 @@ namespace UnityEngine
         Collide
     }
 
-    /// <summary>The only collider is the ground plane y = 0; masks and trigger options are ignored.</summary>
+    /// <summary>Colliders: the ground plane y = 0, and each Collider as a point; masks and trigger options are ignored.</summary>
     public static class Physics
     {
+        static readonly Collider ground = new Collider();
+
+        /// <summary>Rays see the ground plane only: a point collider is never struck.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             float len = direction.magnitude;
@@ -104,9 +107,15 @@ namespace UnityEngine
             return dy < 0f && origin.y / -dy <= maxDistance;
         }
 
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            return position.y - radius <= 0f;
+            var hits = new List<Collider>();
+            if (position.y - radius <= 0f) hits.Add(ground);
+            foreach (Component c in EngineHost.components)
+            {
+                if (c is Collider col && !col.destroyed && col.gameObject.activeInHierarchy && Vector3.Distance(col.transform.position, position) <= radius) hits.Add(col);
+            }
+            return hits.ToArray();
         }
     }
 
