@@ -326,9 +326,9 @@ namespace RendaVia
             // sin(13t) swings roughly twice a second, remapped from -1..1 to 0..1 for the flicker
             // multipliers used only while full.
             float fk = 0.5f + 0.5f * flick; // 0..1 不稳定闪烁（满槽时）
-            // The weapon colour is saturated by Vivid and then pulled toward white by COIN_FLASH1
+            // The weapon colour is saturated by Vivid and then pulled toward white by 0.35
             // times the charge.
-            Color baseC = Color.Lerp(Vivid(wc), Color.white, cr * COIN_FLASH1);
+            Color baseC = Color.Lerp(Vivid(wc), Color.white, cr * 0.35f);
             if (full) baseC = Color.Lerp(baseC, key == "hammer" || key == "saw" ? new Color(0.95f, 0.98f, 1f) : new Color(1f, 0.88f, 0.52f), 0.9f);
             // 近战武器（hammer/saw）的蓄力环略大、转得更慢
             bool melee = key == "hammer" || key == "saw";
@@ -348,7 +348,7 @@ namespace RendaVia
             // ---- 主环：外框 + 装饰弧，随蓄力渐入 ----
             float ringSize = baseSize * (2.5f - 0.22f * cr) * sizeK * (full ? 1f + 0.015f * flick : 1f);
             Color ringC = baseC;
-            ringC.a = Mathf.Clamp01(alpha * (0.40f + 0.55f * cr) + COIN_FLASH1 * gpulse) * (full ? 0.8f + 0.2f * fk : 1f);
+            ringC.a = Mathf.Clamp01(alpha * (0.40f + 0.55f * cr) + 0.35f * gpulse) * (full ? 0.8f + 0.2f * fk : 1f);
             // The rotation angle is time times a rate of 60 + 520 * cr^2 degrees, so the rate
             // climbs steeply near full, up to 580 at cr = 1 with spin 1.
             SetChgLayer(chgRing, chgRingRt, GetTechRing(), ringSize, t * (60f + 520f * cr * cr) * spinK * spin, ringC);

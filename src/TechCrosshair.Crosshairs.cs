@@ -471,11 +471,11 @@ namespace RendaVia
             string cacheKey = "w_" + key + "_" + (CfgDot.Value ? "d" : "n") + "_" + VariationIndex() + "_t" + CfgThickness.Value + "_o" + (CfgOutline.Value ? CfgOutlineW.Value.ToString() : "0");
             Texture2D tex;
             if (texCache.TryGetValue(cacheKey, out tex) && tex != null) return tex;
-            // Once the cache holds CHARGE_STEPS built-in "w_" shapes (effect and image entries
+            // Once the cache holds 24 built-in "w_" shapes (effect and image entries
             // not counted), every other built-in texture is destroyed before a new one is built.
             int shapes = 0;
             foreach (string k in texCache.Keys) if (k.StartsWith("w_")) shapes++;
-            if (shapes >= CHARGE_STEPS) EvictCrosshairTextures(cacheKey);
+            if (shapes >= 24) EvictCrosshairTextures(cacheKey);
             tex = Build(key, Color.white);
             texCache[cacheKey] = tex;
             return tex;
@@ -923,9 +923,9 @@ namespace RendaVia
                 ctx.Line(x0, y0, x1, y1, 2f, c2);
             }
             ctx.Circle(cx, cy, 12f, 1.8f, c2);
-            // Four 50° arcs at radius 20, one per quadrant, with alpha taken from COIN_FLASH1.
+            // Four 50° arcs at radius 20, one per quadrant, at alpha 0.35.
             Color arc = c;
-            arc.a = COIN_FLASH1;
+            arc.a = 0.35f;
             ctx.Arc(cx, cy, 20f, 1.4f, 20f, 70f, arc);
             ctx.Arc(cx, cy, 20f, 1.4f, 110f, 160f, arc);
             ctx.Arc(cx, cy, 20f, 1.4f, 200f, 250f, arc);

@@ -701,9 +701,9 @@ namespace RendaVia
             const float cx = 128f, cy = 128f;
             Color wht = Color.white; wht.a = 0.9f;
             // Drawn around (128, 128): a thick main ring at radius 74 and a thin outer ring at 84
-            // whose alpha comes from COIN_FLASH1.
+            // at alpha 0.35.
             C.Circle(cx, cy, 74f, 3.5f, wht); // 主环（粗）
-            Color faint = Color.white; faint.a = COIN_FLASH1;
+            Color faint = Color.white; faint.a = 0.35f;
             C.Circle(cx, cy, 84f, 1.6f, faint); // 外圈（细）
             tex.SetPixels(pix);
             tex.Apply(false, false);

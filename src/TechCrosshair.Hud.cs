@@ -184,7 +184,7 @@ namespace RendaVia
                 Color cc = origCol && hpWarn < 0.02f ? Color.white : wc;
                 // The summed alpha is clamped, so flash, charge and pulse terms saturate at fully
                 // opaque.
-                cc.a = Mathf.Clamp01(alpha + COIN_FLASH1 * fxMul * k + 0.10f * Mathf.Clamp01(chgShown) + 0.12f * hpWarn * (0.5f + 0.5f * hpPulse));
+                cc.a = Mathf.Clamp01(alpha + 0.35f * fxMul * k + 0.10f * Mathf.Clamp01(chgShown) + 0.12f * hpWarn * (0.5f + 0.5f * hpPulse));
                 crossImg.color = cc;
                 if (k > 0.02f)
                 {
@@ -473,7 +473,7 @@ namespace RendaVia
                 Color heatC = Color.Lerp(Vivid(new Color(0.55f, 1f, 0.34f)), new Color(1f, 0.42f, 0.10f), Mathf.Clamp01(nailHeat));
                 // Whitening grows with heat squared, reaching 18% at full heat.
                 heatC = Color.Lerp(heatC, Color.white, 0.18f * nailHeat * nailHeat);
-                heatC.a = Mathf.Clamp01(alpha * (COIN_FLASH1 + 0.62f * nailHeat));
+                heatC.a = Mathf.Clamp01(alpha * (0.35f + 0.62f * nailHeat));
                 nailHeatImg.color = heatC;
             }
             else nailHeatImg.enabled = false;

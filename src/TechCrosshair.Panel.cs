@@ -55,9 +55,7 @@ namespace RendaVia
             v[21] = CfgRail.Value ? 1 : 0;
             v[22] = CfgCoinHit.Value ? 1 : 0;
             v[23] = CfgCoin.Value ? 1 : 0;
-            // This slot is addressed through CHARGE_STEPS, and ApplyShare30 reads the same
-            // constant, so the two stay in step.
-            v[CHARGE_STEPS] = CfgCoinBarScale.Value;
+            v[24] = CfgCoinBarScale.Value;
             v[25] = CfgCoinLand.Value ? 1 : 0;
             v[26] = CfgCoinHold.Value;
             v[27] = CfgCoinMark.Value ? 1 : 0;
@@ -139,7 +137,7 @@ namespace RendaVia
             CfgRail.Value = v[21] != 0;
             CfgCoinHit.Value = v[22] != 0;
             CfgCoin.Value = v[23] != 0;
-            CfgCoinBarScale.Value = Mathf.Clamp(v[CHARGE_STEPS], 40, 300);
+            CfgCoinBarScale.Value = Mathf.Clamp(v[24], 40, 300);
             CfgCoinLand.Value = v[25] != 0;
             CfgCoinHold.Value = Mathf.Clamp(v[26], 60, 500);
             CfgCoinMark.Value = v[27] != 0;

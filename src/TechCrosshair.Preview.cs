@@ -390,9 +390,9 @@ namespace RendaVia
             if (goKeyCache.TryGetValue(id, out cached) && cached != null) return cached;
             string key = Classify(wgo);
             goKeyCache[id] = key;
-            // Only a fresh classification raises kick to at least COIN_FLASH1. Cache hits leave it
+            // Only a fresh classification raises kick to at least 0.35. Cache hits leave it
             // as it is.
-            kick = Mathf.Max(kick, COIN_FLASH1);
+            kick = Mathf.Max(kick, 0.35f);
             return key;
         }
 

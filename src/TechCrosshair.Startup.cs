@@ -234,8 +234,8 @@ namespace RendaVia
             CfgDot = Config.Bind("外观", "中心瞄准点", true, "准心正中间加一个高亮点，方便压枪和点射 / Adds a bright dot in the center for tracking and tapping");
             CfgScale = Config.Bind("外观", "缩放百分比", 100, new ConfigDescription("准心大小，80~140 比较合适 / Crosshair size, 80-140 works best", new AcceptableValueRange<int>(60, 200)));
             CfgThickness = Config.Bind("外观", "准心粗细", 100, new ConfigDescription("线条粗细百分比，只影响准心的线条与圆环，中心点和四角小点不变；100 为原样，调大更粗更醒目，调小更纤细 / Stroke thickness in percent. Affects lines and rings only, not the center dot. 100 = original", new AcceptableValueRange<int>(40, 300)));
-            // The lower bound is SHARE_COUNT, so opacity cannot be set below that value.
-            CfgOpacity = Config.Bind("外观", "不透明度", 92, new ConfigDescription("0~100，怕挡视线就调低 / 0-100, lower it if it blocks your view", new AcceptableValueRange<int>(SHARE_COUNT, 100)));
+            // The lower bound is 30, so opacity cannot be set below that value.
+            CfgOpacity = Config.Bind("外观", "不透明度", 92, new ConfigDescription("0~100，怕挡视线就调低 / 0-100, lower it if it blocks your view", new AcceptableValueRange<int>(30, 100)));
             CfgOutline = Config.Bind("外观", "准心描边", true, "给准心线条外侧压一圈深色轮廓，1-4 白墙、7-1 雪地这类浅色场景里也能看清（颜色由准心本体决定，描边始终是深色）/ Dark keyline around the strokes so the crosshair stays readable on bright scenes");
             CfgOutlineW = Config.Bind("外观", "描边宽度", 2, new ConfigDescription("描边粗细，1~4（按 256 画布计）。只需描最外侧一圈，圆环内孔不会被染色。1080p 约 1.6 倍于此值，4K 约 3.3 倍 / Outline width 1-4 (canvas units). Only the outer silhouette is outlined", new AcceptableValueRange<int>(1, 4)));
             CfgKey = Config.Bind("热键", "开关准心", new KeyboardShortcut(KeyCode.F7), "游戏内按一下开/关自定义准心 / Press in game to toggle the custom crosshair");
@@ -284,10 +284,10 @@ namespace RendaVia
             // Defaults to an empty file name. The description says an empty name keeps the
             // built-in shapes.
             CfgImgFile = Config.Bind("自定义图片", "图片文件名", "", "crosshairs 文件夹里的文件名（留空或用面板的「下一张」来选；按武器名命名可让每把武器各用一张）/ File name inside the crosshairs folder (empty keeps the built-in shapes; name it after a weapon for per-weapon images)");
-            CfgImgScale = Config.Bind("自定义图片", "图片缩放", 100, new ConfigDescription("图片在画布里的占比，100 = 铺满画布，原图留白多就调大 / How much of the canvas the image covers. 100 = full canvas", new AcceptableValueRange<int>(SHARE_COUNT, 160)));
+            CfgImgScale = Config.Bind("自定义图片", "图片缩放", 100, new ConfigDescription("图片在画布里的占比，100 = 铺满画布，原图留白多就调大 / How much of the canvas the image covers. 100 = full canvas", new AcceptableValueRange<int>(30, 160)));
             CfgImgColor = Config.Bind("自定义图片", "保留原图颜色", true, "开：图片保持自己的配色（彩虹/自定义颜色对它不生效）；关：统一染成准心颜色，跟着每武器配色和彩虹走 / On: keep the image's own colors. Off: tint it like a built-in shape");
             CfgHpWarn = Config.Bind("外观", "低血量警示", true, "血量掉到阈值以下时准心转红并脉动，血越少跳得越快；只改颜色和一点点缩放，不动动效 / Below the threshold the crosshair turns red and pulses, faster as HP drops");
-            CfgHpThr = Config.Bind("外观", "警示阈值", SHARE_COUNT, new ConfigDescription("血量百分比低于这个值开始警示，10~60 / Warning starts below this HP percentage", new AcceptableValueRange<int>(10, 60)));
+            CfgHpThr = Config.Bind("外观", "警示阈值", 30, new ConfigDescription("血量百分比低于这个值开始警示，10~60 / Warning starts below this HP percentage", new AcceptableValueRange<int>(10, 60)));
             CfgHpDebug = Config.Bind("调试", "测试低血量警示", false, "不用真的掉血，血量按 12%~22% 来回摆，用来确认颜色和脉动（平时关掉）/ Simulates 12-22% HP for testing (keep off normally)");
             CfgCompact = Config.Bind("通用", "简洁模式", false, "只留标题和控件，把所有说明行藏起来，面板短一半；改完重开游戏生效 / Hides every description line, keeping only titles and controls. Takes effect after a restart");
             // on and fxOn start from the saved settings. The F7 toggle and the panel then take
