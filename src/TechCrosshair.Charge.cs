@@ -102,8 +102,8 @@ namespace RendaVia
             GameObject bestGo = null;
             float bestLife = 0f;
             // The scan stops at the first live track in slot order, not at the newest or closest
-            // coin, and it assumes coinTracks holds at least 3 entries.
-            for (int i = 0; i < 3; i++)
+            // coin.
+            for (int i = 0; i < COIN_ROWS; i++)
             {
                 CoinTrack t = coinTracks[i];
                 if (!t.Alive || t.Obj == null) continue;
@@ -135,7 +135,7 @@ namespace RendaVia
                         float len = Mathf.Sqrt(dx * dx + dy * dy);
                         if (len > cap) { dx = dx / len * cap; dy = dy / len * cap; }
                         // 寿命接近 COIN_FLASH1 或 1 时高亮
-                        float d25 = Mathf.Min(Mathf.Abs(bestLife - COIN_FLASH1), Mathf.Abs(bestLife - 1f));
+                        float d25 = Mathf.Min(Mathf.Abs(bestLife - COIN_FLASH1), Mathf.Abs(bestLife - COIN_FLASH2));
                         // appear peaks at 1 when life equals either target and falls linearly to 0
                         // at 0.1 away; life 0.95 is 0.05 from 1 and gives 0.5, unless it is nearer
                         // COIN_FLASH1.

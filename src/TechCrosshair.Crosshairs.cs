@@ -558,7 +558,7 @@ namespace RendaVia
             Color[] buf = new Color[TEX * TEX];
             for (int i = 0; i < buf.Length; i++) buf[i] = new Color(0f, 0f, 0f, 0f);
             Ctx ctx = new Ctx(buf, TEX);
-            ctx.SS = 2;
+            ctx.SS = SS;
             // Thickness is a percentage: 100 gives 1.0, and values outside 40–300% are clamped to
             // 0.4–3.
             ctx.WScale = Mathf.Clamp(CfgThickness.Value / 100f, 0.4f, 3f);

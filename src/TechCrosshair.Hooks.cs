@@ -371,7 +371,7 @@ namespace RendaVia
         {
             // Linear scan of the three fixed slots; only a live slot holding the same object
             // counts as a match.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < COIN_ROWS; i++)
             {
                 CoinTrack t = coinTracks[i];
                 if (t.Alive && t.Obj == go) return t;
@@ -407,11 +407,11 @@ namespace RendaVia
             CoinTrack t = FindTrack(go);
             if (t == null)
             {
-                for (int i = 0; i < 3; i++) if (!coinTracks[i].Alive) { t = coinTracks[i]; break; }
+                for (int i = 0; i < COIN_ROWS; i++) if (!coinTracks[i].Alive) { t = coinTracks[i]; break; }
                 if (t == null)
                 {
                     t = coinTracks[0];
-                    for (int i = 1; i < 3; i++) if (coinTracks[i].Life > t.Life) t = coinTracks[i];
+                    for (int i = 1; i < COIN_ROWS; i++) if (coinTracks[i].Life > t.Life) t = coinTracks[i];
                 }
             }
             // All per-coin state is reset, so a reused slot carries nothing over from the coin it
@@ -516,7 +516,7 @@ namespace RendaVia
         {
             // dt is floored at 0.0001 so Life and Still still advance when deltaTime is 0.
             float dt = Mathf.Max(0.0001f, Time.deltaTime);
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < COIN_ROWS; i++)
             {
                 CoinTrack t = coinTracks[i];
                 if (!t.Alive) continue;
@@ -583,7 +583,7 @@ namespace RendaVia
             }
             // 没有追踪中的硬币：抛出后有效期内重试绑定
             bool any = false;
-            for (int i = 0; i < 3; i++) if (coinTracks[i].Alive) { any = true; break; }
+            for (int i = 0; i < COIN_ROWS; i++) if (coinTracks[i].Alive) { any = true; break; }
             // With no live track, rescans every 0.15 s for up to 1.5 s after a throw, starting
             // once coinNextScan (set 0.03 s after the throw) has passed.
             if (!any && coinThrowAt > 0f && Time.time - coinThrowAt < 1.5f && Time.time > coinNextScan)

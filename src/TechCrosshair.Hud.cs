@@ -97,7 +97,7 @@ namespace RendaVia
                 if (hitMarkImg != null) hitMarkImg.enabled = false; if (spreadImg != null) spreadImg.enabled = false;
                 // The coin bar debug draws with the revolver key even with no crosshair, using the
                 // same screen-height and scale factor as kk.
-                if (CfgCoinDebug.Value) UpdateCoinBar("revolver", 155.40001f * (Screen.height / 1080f * (CfgScale.Value / 100f)), (Screen.height / 1080f * (CfgScale.Value / 100f)), CfgOpacity.Value / 100f);
+                if (CfgCoinDebug.Value) UpdateCoinBar("revolver", BASE_PX * 0.74f * (Screen.height / 1080f * (CfgScale.Value / 100f)), (Screen.height / 1080f * (CfgScale.Value / 100f)), CfgOpacity.Value / 100f);
                 else if (coinGo != null && coinGo.activeSelf) coinGo.SetActive(false);
                 //CfgChgDebug 不受武器/timeScale 限制
                 if (CfgChgDebug.Value)
@@ -114,7 +114,7 @@ namespace RendaVia
                     // Scale relative to a 1080-pixel-high screen: 1440 high at CfgScale 100 gives
                     // 1.333.
                     float kkW = Screen.height / 1080f * (CfgScale.Value / 100f);
-                    float baseSizeW = 155.40001f * kkW;
+                    float baseSizeW = BASE_PX * 0.74f * kkW;
                     float alphaW = CfgOpacity.Value / 100f;
                     if (CfgNailDebug.Value) UpdateNailFx("nailgun", baseSizeW, alphaW, CurrentColor("nailgun"));
                     if (CfgHitDebug.Value) UpdateHitFx(baseSizeW, alphaW, CurrentColor("revolver"), false);

@@ -103,7 +103,7 @@ namespace RendaVia
             string body = sb.ToString();
             // The checksum is taken over the plain comma text, not over the encoded form, so
             // ApplyShareCode has to decode before it can verify.
-            return "TCX2." + B64UrlEncode(body) + "." + Checksum3(body);
+            return SHARE_TAG2 + "." + B64UrlEncode(body) + "." + Checksum3(body);
         }
 
         /// <summary>
@@ -489,7 +489,7 @@ namespace RendaVia
 
             // ---- 分享码（置顶，最显眼）----
             ConfigPanel pCode = PcPage(root, "分享码与预设 / Share & Presets", "page_home");
-            n += PcHeader(pCode, "科技准心 Tech Crosshair   v2.8.1");
+            n += PcHeader(pCode, "科技准心 Tech Crosshair   v" + PLUGIN_VERSION);
             n += PcNote(pCode, "浅色场景看不清就打开「描边」；配色与动效在同级其它页里 / Turn on Outline for bright scenes; colours and FX sit on the other pages", 24);
             n += PcHeader(pCode, "分享码 / Share Code");
             n += PcNote(pCode, "① 先复制自己的码发人；② 收到别人的码就粘进输入框，再点套用 / 1) copy your code 2) paste one and hit Apply", 22);

@@ -29,11 +29,11 @@ namespace RendaVia
         /// The nine-slot arrays are indexed in step with PV_KEYS, so slot i always belongs to cell
         /// i of the row-major 3×3 grid.
         /// </summary>
-        RawImage[] pvBg = new RawImage[9];
-        RectTransform[] pvBgRt = new RectTransform[9];
-        RawImage[] pvIco = new RawImage[9];
-        Text[] pvLbl = new Text[9];
-        Text[] pvLbl2 = new Text[9];
+        RawImage[] pvBg = new RawImage[PV_COUNT];
+        RectTransform[] pvBgRt = new RectTransform[PV_COUNT];
+        RawImage[] pvIco = new RawImage[PV_COUNT];
+        Text[] pvLbl = new Text[PV_COUNT];
+        Text[] pvLbl2 = new Text[PV_COUNT];
 
         /// <summary>
         /// Creates the objects only and sets their anchors. Every size, position and colour that
@@ -75,7 +75,7 @@ namespace RendaVia
             if (f != null) pvTitle = PvText(pvGo.transform, f, "CROSSHAIR  PREVIEW", 13, TextAnchor.MiddleLeft);
             if (pvTitle != null) pvTitle.color = new Color(0.55f, 0.9f, 1f, 0.95f);
 
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < PV_COUNT; i++)
             {
                 GameObject cell = new GameObject("Cell" + i);
                 cell.transform.SetParent(pvGo.transform, false);
@@ -252,7 +252,7 @@ namespace RendaVia
             float gridTop = panelH * 0.5f - pad - topBar;
             string cur = previewKey ?? "revolver";
 
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < PV_COUNT; i++)
             {
                 int col = i % 3;
                 int row = i / 3;
@@ -352,7 +352,7 @@ namespace RendaVia
             if (Input.GetMouseButtonDown(0))
             {
                 Vector2 m = Input.mousePosition;
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < PV_COUNT; i++)
                 {
                     if (RectTransformUtility.RectangleContainsScreenPoint(pvBgRt[i], m))
                     {
@@ -530,7 +530,7 @@ namespace RendaVia
             Color[] px = new Color[TEX * TEX];
             for (int i = 0; i < px.Length; i++) px[i] = new Color(0f, 0f, 0f, 0f);
             Ctx c = new Ctx(px, TEX);
-            c.SS = 2;
+            c.SS = SS;
             float m = 128f, ccy = 128f;
             for (int k = 0; k < 4; k++)
             {
@@ -561,7 +561,7 @@ namespace RendaVia
             Color[] px = new Color[TEX * TEX];
             for (int i = 0; i < px.Length; i++) px[i] = new Color(0f, 0f, 0f, 0f);
             Ctx c = new Ctx(px, TEX);
-            c.SS = 2;
+            c.SS = SS;
             float m = 128f, ccy = 128f;
             for (int k = 0; k < 4; k++)
             {

@@ -56,10 +56,10 @@ namespace RendaVia
             coinRt.sizeDelta = new Vector2(len + 12f + 4f, rowH * 2f + rowGap * (Mathf.Max(rows, 1) - 1));
 
             // 两个端点刻度在条上的位置：左端 25%，右端在 1.0 秒处（1/1.4）
-            float pNear = 0.25f;
+            float pNear = COIN_FLASH1 / 1.4f;
             // With len 100: zLeft = -50 + 25 = -25 and zRight = -50 + 71.43 ≈ 21.43. Both
             // positions are measured from the bar centre.
-            float pFar = 0.71428573f;
+            float pFar = COIN_FLASH2 / 1.4f;
 
             // The flag is set before logging, so the geometry line is written at most once while
             // geoLogged stays true.
@@ -80,9 +80,8 @@ namespace RendaVia
             float zLeft = -len * 0.5f + len * pNear;
             float zRight = -len * 0.5f + len * pFar;
 
-            // Always three rows. coinTracks and every per-row array must hold at least three
-            // entries.
-            for (int r = 0; r < 3; r++)
+            // Always every row, one per coin track.
+            for (int r = 0; r < COIN_ROWS; r++)
             {
                 // 该行对应的硬币还在就显示；调试模式下始终显示
                 bool on = dbg || (CfgCoin.Value && coinTracks[r].Alive);
@@ -100,7 +99,7 @@ namespace RendaVia
                 float bx = -len * 0.5f + len * x;                            // 进度所在的横坐标
                 // 两个闪光点附近的亮度：COIN_FLASH1 处与 1.0 秒处
                 float st = Mathf.Exp(-Mathf.Abs(life - COIN_FLASH1) * 18f);
-                float peak = Mathf.Exp(-Mathf.Abs(life - 1f) * 14f);
+                float peak = Mathf.Exp(-Mathf.Abs(life - COIN_FLASH2) * 14f);
                 float y = -r * rowGap;
                 float spanY = Mathf.Max(1f, zRight - zLeft);                 // 命中窗宽度
                 // Once past 1.05 s, the fill drops to 0.62 of alpha and the playhead to 0.05, so a
