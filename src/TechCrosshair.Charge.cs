@@ -135,11 +135,11 @@ namespace RendaVia
                         float len = Mathf.Sqrt(dx * dx + dy * dy);
                         if (len > cap) { dx = dx / len * cap; dy = dy / len * cap; }
                         // 寿命接近 COIN_FLASH1 或 1 时高亮
-                        float d25 = Mathf.Min(Mathf.Abs(bestLife - COIN_FLASH1), Mathf.Abs(bestLife - COIN_FLASH2));
+                        float dFlash = Mathf.Min(Mathf.Abs(bestLife - COIN_FLASH1), Mathf.Abs(bestLife - COIN_FLASH2));
                         // appear peaks at 1 when life equals either target and falls linearly to 0
                         // at 0.1 away; life 0.95 is 0.05 from 1 and gives 0.5, unless it is nearer
                         // COIN_FLASH1.
-                        appear = Mathf.Clamp01(1f - d25 / 0.1f);
+                        appear = Mathf.Clamp01(1f - dFlash / 0.1f);
                         tracking = true;
                     }
                 }

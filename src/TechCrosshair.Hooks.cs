@@ -90,16 +90,16 @@ namespace RendaVia
             // The buffer is cleared to fully transparent before being handed to Ctx, so untouched
             // pixels stay see-through.
             for (i = 0; i < pix.Length; i++) pix[i] = new Color(0f, 0f, 0f, 0f);
-            Ctx C = new Ctx(pix, 64);
+            Ctx ctx = new Ctx(pix, 64);
             float c = 32f, r = 32f;
             Color wht = Color.white;
-            C.Circle(c, c, r * 0.78f, 3f, wht);
+            ctx.Circle(c, c, r * 0.78f, 3f, wht);
             Color dot = Color.white; dot.a = 0.55f;
-            C.Circle(c, c, r * 0.40f, 1.8f, dot);
-            C.Line(c - r * 0.96f, c, c - r * 0.26f, c, 2.6f, wht);
-            C.Line(c + r * 0.26f, c, c + r * 0.96f, c, 2.6f, wht);
-            C.Line(c, c - r * 0.96f, c, c - r * 0.26f, 2.6f, wht);
-            C.Line(c, c + r * 0.26f, c, c + r * 0.96f, 2.6f, wht);
+            ctx.Circle(c, c, r * 0.40f, 1.8f, dot);
+            ctx.Line(c - r * 0.96f, c, c - r * 0.26f, c, 2.6f, wht);
+            ctx.Line(c + r * 0.26f, c, c + r * 0.96f, c, 2.6f, wht);
+            ctx.Line(c, c - r * 0.96f, c, c - r * 0.26f, 2.6f, wht);
+            ctx.Line(c, c + r * 0.26f, c, c + r * 0.96f, 2.6f, wht);
             tex.SetPixels(pix);
             tex.Apply(false, false);
             // Pivot at the centre, 100 pixels per unit.
@@ -697,14 +697,14 @@ namespace RendaVia
             Color[] pix = new Color[CANVAS * CANVAS];
             int i;
             for (i = 0; i < pix.Length; i++) pix[i] = new Color(0f, 0f, 0f, 0f);
-            Ctx C = new Ctx(pix);
+            Ctx ctx = new Ctx(pix);
             const float cx = 128f, cy = 128f;
             Color wht = Color.white; wht.a = 0.9f;
             // Drawn around (128, 128): a thick main ring at radius 74 and a thin outer ring at 84
             // at alpha 0.35.
-            C.Circle(cx, cy, 74f, 3.5f, wht); // 主环（粗）
+            ctx.Circle(cx, cy, 74f, 3.5f, wht); // 主环（粗）
             Color faint = Color.white; faint.a = 0.35f;
-            C.Circle(cx, cy, 84f, 1.6f, faint); // 外圈（细）
+            ctx.Circle(cx, cy, 84f, 1.6f, faint); // 外圈（细）
             tex.SetPixels(pix);
             tex.Apply(false, false);
             texCache[key] = tex;

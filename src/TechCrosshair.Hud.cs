@@ -481,19 +481,19 @@ namespace RendaVia
         //撞击停顿反馈：hitStop 上升沿触发扩散圆环，0.62 秒淡出
         void UpdateHitFx(float baseSize, float alpha, Color wc, bool hitStopNow)
         {
-            bool refireStopNow = hitStopNow;
+            bool stopNow = hitStopNow;
             if (CfgHitDebug.Value)
             {
                 //调试：每 1.4 秒模拟 0.22 秒撞击停顿
                 float ph = Time.unscaledTime % 1.4f;
                 // Debug hit-stop is true for the first 0.22 s of every 1.4 s, giving one rising
                 // edge per cycle.
-                refireStopNow = ph < 0.22f;
+                stopNow = ph < 0.22f;
             }
             // hitWas keeps the last state, so only the transition into hit-stop restarts the
             // burst; kick is raised to at least 0.62.
-            if (refireStopNow && !hitWas) { hitAt = Time.unscaledTime; kick = Mathf.Max(kick, 0.62f); }   //上升沿：重新计时并给出后坐
-            hitWas = refireStopNow;
+            if (stopNow && !hitWas) { hitAt = Time.unscaledTime; kick = Mathf.Max(kick, 0.62f); }   //上升沿：重新计时并给出后坐
+            hitWas = stopNow;
             if (hitImg == null) return;
             // hitAt below 0 means no burst is running.
             if (hitAt < 0f) { hitImg.enabled = false; return; }

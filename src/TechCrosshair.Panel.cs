@@ -689,20 +689,20 @@ namespace RendaVia
             f = new BoolField(p, L(name), bid, false, false, true);
             // The toggle acts as a button. Only the off-to-on change does anything, and the field
             // is always set back to false so it can be pressed again. While applying is set, the
-            // press is dropped and the toggle cleared. Otherwise the action runs through apply_,
-            // and any exception from it is swallowed.
+            // press is dropped and the toggle cleared. Otherwise the action runs through
+            // RunApplying, and any exception from it is swallowed.
             f.postValueChangeEvent += delegate(bool v)
             {
                 if (!v) return;
                 if (applying) { f.value = false; return; }
-                apply_(() => { try { ba(); } catch { } });
+                RunApplying(() => { try { ba(); } catch { } });
                 f.value = false;
             };
             return 1;
         }
 
         // 执行按钮动作期间举起 applying，抛异常也会放下
-        private void apply_(Action a)
+        private void RunApplying(Action a)
         {
             applying = true;
             try { a(); }

@@ -531,12 +531,12 @@ namespace RendaVia
             for (int i = 0; i < px.Length; i++) px[i] = new Color(0f, 0f, 0f, 0f);
             Ctx c = new Ctx(px, TEX);
             c.SS = SS;
-            float m = 128f, ccy = 128f;
+            float cx = 128f, cy = 128f;
             for (int k = 0; k < 4; k++)
             {
                 float a = k * 90f * Mathf.Deg2Rad;
                 float ca = Mathf.Cos(a), sa = Mathf.Sin(a);
-                c.Line(m + ca * 92f, ccy + sa * 92f, m + ca * 112f, ccy + sa * 112f, 4.5f, Color.white);
+                c.Line(cx + ca * 92f, cy + sa * 92f, cx + ca * 112f, cy + sa * 112f, 4.5f, Color.white);
             }
             t.SetPixels(px);
             // Apply with no mipmaps and without making the texture unreadable, so the pixel data
@@ -562,12 +562,12 @@ namespace RendaVia
             for (int i = 0; i < px.Length; i++) px[i] = new Color(0f, 0f, 0f, 0f);
             Ctx c = new Ctx(px, TEX);
             c.SS = SS;
-            float m = 128f, ccy = 128f;
+            float cx = 128f, cy = 128f;
             for (int k = 0; k < 4; k++)
             {
                 float a = (45f + k * 90f) * Mathf.Deg2Rad;
                 float ca = Mathf.Cos(a), sa = Mathf.Sin(a);
-                c.Line(m + ca * 36f, ccy + sa * 36f, m + ca * 62f, ccy + sa * 62f, 7f, Color.white);
+                c.Line(cx + ca * 36f, cy + sa * 36f, cx + ca * 62f, cy + sa * 62f, 7f, Color.white);
             }
             t.SetPixels(px);
             t.Apply(false, false);

@@ -72,7 +72,7 @@ namespace RendaVia
                     + " canvas=" + (c != null ? c.rect.size.ToString() : "null")
                     + " coinWorld=" + coinRt.position + " bw=" + len + " bh=" + barH);
             }
-            Color cWhite = new Color(0.16f, 0.42f, 0.92f);
+            Color cBlue = new Color(0.16f, 0.42f, 0.92f);
             Color cCyan = new Color(0.58f, 0.90f, 1f);
             Color cGold = new Color(1f, 0.82f, 0.30f);
             // zLeft and zRight are measured from the bar centre, the same origin as every
@@ -101,7 +101,7 @@ namespace RendaVia
                 float st = Mathf.Exp(-Mathf.Abs(life - COIN_FLASH1) * 18f);
                 float peak = Mathf.Exp(-Mathf.Abs(life - COIN_FLASH2) * 14f);
                 float y = -r * rowGap;
-                float spanY = Mathf.Max(1f, zRight - zLeft);                 // 命中窗宽度
+                float zoneW = Mathf.Max(1f, zRight - zLeft);                 // 命中窗宽度
                 // Once past 1.05 s, the fill drops to 0.62 of alpha and the playhead to 0.05, so a
                 // stale coin reads dimmer.
                 bool over = life > 1.05f;
@@ -112,7 +112,7 @@ namespace RendaVia
                 coinTip[r].enabled = false;
 
                 // 底
-                Color bgc = cWhite;
+                Color bgc = cBlue;
                 // The glow's alpha is 0.09·alpha, so the check on the next line hides it whenever
                 // alpha is about 0.22 or less.
                 bgc.a = Mathf.Clamp01(alpha * 0.09f);
@@ -130,7 +130,7 @@ namespace RendaVia
                 coinBgRt[r].anchoredPosition = new Vector2(0f, y);
 
                 // 填充
-                Color fc = cWhite;
+                Color fc = cBlue;
                 fc.a = Mathf.Clamp01(alpha * (over ? 0.62f : (0.96f)));
                 coinFill[r].enabled = true;
                 coinFill[r].color = fc;
@@ -159,11 +159,11 @@ namespace RendaVia
                 coinZone[r].color = zc;
                 // The window spans exactly from zLeft to zRight. With len 100, it is about 46.43
                 // wide, centred at about -1.79.
-                coinZoneRt[r].sizeDelta = new Vector2(spanY, barH * 1.25f);
+                coinZoneRt[r].sizeDelta = new Vector2(zoneW, barH * 1.25f);
                 coinZoneRt[r].anchoredPosition = new Vector2((zLeft + zRight) * 0.5f, y);
 
                 // 落点光：跟在进度后面的一小段，当前不显示
-                float shw = spanY * 0.3f;
+                float shw = zoneW * 0.3f;
                 // The shine segment is the last 30% of the window width behind bx, clipped to the
                 // window. Example with len 100 and bx 10: shw ≈ 13.93, shx ≈ -3.93, shr = 10, shs
                 // ≈ 13.93.
