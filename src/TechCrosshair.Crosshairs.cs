@@ -264,7 +264,6 @@ namespace RendaVia
             // The settings are copied into locals here, in the same call that built the cache key
             // from them, so the worker's result matches its key even if the settings change while
             // it runs.
-            Color[] srcPix = pixels;
             int scale = CfgImgScale.Value;
             bool keepColor = CfgImgColor.Value;
             bool outline = CfgOutline.Value;
@@ -281,7 +280,7 @@ namespace RendaVia
                 {
                     try
                     {
-                        Color[] result = ResampleImage(srcPix, srcW, srcH, scale, keepColor, plate);
+                        Color[] result = ResampleImage(pixels, srcW, srcH, scale, keepColor, plate);
                         if (outline) ApplyOutline(result, outlineW);
                         job.buf = result;
                     }
@@ -305,7 +304,7 @@ namespace RendaVia
                 Log.LogWarning("[TechCrosshair] 图片线程起不来，改主线程计算：" + ex.GetType().Name);
                 try
                 {
-                    Color[] result = ResampleImage(srcPix, srcW, srcH, scale, keepColor, plate);
+                    Color[] result = ResampleImage(pixels, srcW, srcH, scale, keepColor, plate);
                     if (outline) ApplyOutline(result, outlineW);
                     job.buf = result;
                     job.ready = true;

@@ -86,10 +86,9 @@ namespace RendaVia
             var tex = new Texture2D(64, 64, TextureFormat.ARGB32, false);
             tex.filterMode = FilterMode.Bilinear;
             Color[] pix = new Color[64 * 64];
-            int i;
             // The buffer is cleared to fully transparent before being handed to Ctx, so untouched
             // pixels stay see-through.
-            for (i = 0; i < pix.Length; i++) pix[i] = new Color(0f, 0f, 0f, 0f);
+            for (int i = 0; i < pix.Length; i++) pix[i] = new Color(0f, 0f, 0f, 0f);
             Ctx ctx = new Ctx(pix, 64);
             float c = 32f, r = 32f;
             Color wht = Color.white;
@@ -310,8 +309,7 @@ namespace RendaVia
             {
                 if (fCoin != null)
                 {
-                    object v = fCoin.GetValue(__instance);
-                    GameObject go = v as GameObject;
+                    GameObject go = fCoin.GetValue(__instance) as GameObject;
                     // The fast path binds the coin object read from the revolver and returns; a
                     // null or inactive value falls through to a scene scan right away.
                     if (go != null && go.activeInHierarchy) { BindCoin(go, "字段"); return; }
@@ -367,7 +365,7 @@ namespace RendaVia
             }
         }
 
-        private static TechCrosshair.CoinTrack FindTrack(GameObject go)
+        private static CoinTrack FindTrack(GameObject go)
         {
             // Linear scan of the three fixed slots; only a live slot holding the same object
             // counts as a match.
@@ -695,8 +693,7 @@ namespace RendaVia
             Texture2D tex = new Texture2D(CANVAS, CANVAS, TextureFormat.ARGB32, false);
             tex.filterMode = FilterMode.Bilinear;
             Color[] pix = new Color[CANVAS * CANVAS];
-            int i;
-            for (i = 0; i < pix.Length; i++) pix[i] = new Color(0f, 0f, 0f, 0f);
+            for (int i = 0; i < pix.Length; i++) pix[i] = new Color(0f, 0f, 0f, 0f);
             Ctx ctx = new Ctx(pix);
             const float cx = 128f, cy = 128f;
             Color wht = Color.white; wht.a = 0.9f;

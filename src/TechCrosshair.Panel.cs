@@ -458,8 +458,7 @@ namespace RendaVia
             // For example, a GUID containing "techcrosshair" matches even if its display name does
             // not.
             string h = ((dn ?? "") + "|" + (gid ?? "")).ToLowerInvariant();
-            bool ours = h.IndexOf("techcrosshair") >= 0 || h.IndexOf("tech crosshair") >= 0 || h.IndexOf("科技准心") >= 0;
-            return ours;
+            return h.IndexOf("techcrosshair") >= 0 || h.IndexOf("tech crosshair") >= 0 || h.IndexOf("科技准心") >= 0;
         }
 
         // ---------------- PluginConfigurator 游戏内面板 ----------------
@@ -662,8 +661,7 @@ namespace RendaVia
 
         private ConfigPanel PcPage(ConfigPanel parent, string name, string guid)
         {
-            string n = L(name);
-            ConfigPanel p = new ConfigPanel(parent, n, guid);
+            ConfigPanel p = new ConfigPanel(parent, L(name), guid);
             // 页面入口按钮的文字也跟着语言设置走
             try { p.buttonText = CfgZhOnly.Value ? "打开" : "进入 / Open"; } catch { }
             return p;
@@ -683,10 +681,7 @@ namespace RendaVia
         {
             // f is declared before the handler is attached so the handler can reset that same
             // field.
-            string bid = id;
-            Action ba = act;
-            BoolField f = null;
-            f = new BoolField(p, L(name), bid, false, false, true);
+            BoolField f = new BoolField(p, L(name), id, false, false, true);
             // The toggle acts as a button. Only the off-to-on change does anything, and the field
             // is always set back to false so it can be pressed again. While applying is set, the
             // press is dropped and the toggle cleared. Otherwise the action runs through
@@ -695,7 +690,7 @@ namespace RendaVia
             {
                 if (!v) return;
                 if (applying) { f.value = false; return; }
-                RunApplying(() => { try { ba(); } catch { } });
+                RunApplying(() => { try { act(); } catch { } });
                 f.value = false;
             };
             return 1;

@@ -131,7 +131,7 @@ namespace RendaVia
 
                 // 填充
                 Color fc = cBlue;
-                fc.a = Mathf.Clamp01(alpha * (over ? 0.62f : (0.96f)));
+                fc.a = Mathf.Clamp01(alpha * (over ? 0.62f : 0.96f));
                 coinFill[r].enabled = true;
                 coinFill[r].color = fc;
                 // Progress is drawn through fillAmount on a full-length rect, not by resizing it.
@@ -190,14 +190,14 @@ namespace RendaVia
                 // its own mark.
                 Color cL = Color.Lerp(cLw, Color.white, Mathf.Clamp01(st * 0.9f));
                 // Example with alpha 0.9 and st 1: 0.828 + 0.198 = 1.026, which is clamped to 1.
-                cL.a = Mathf.Clamp01(alpha * (0.92f) + alpha * 0.22f * st);
+                cL.a = Mathf.Clamp01(alpha * 0.92f + alpha * 0.22f * st);
                 coinCapL[r].enabled = true; coinCapL[r].color = cL;
                 coinCapLRt[r].sizeDelta = new Vector2(cw, rowH);
                 coinCapLRt[r].anchoredPosition = new Vector2(zLeft, y);
 
                 Color cRw = new Color(1f, 0.80f, 0.24f);
                 Color cR = Color.Lerp(cRw, Color.white, Mathf.Clamp01(peak * 0.9f));
-                cR.a = Mathf.Clamp01(alpha * (0.92f) + alpha * 0.22f * peak);
+                cR.a = Mathf.Clamp01(alpha * 0.92f + alpha * 0.22f * peak);
                 coinCapR[r].enabled = true; coinCapR[r].color = cR;
                 coinCapRRt[r].sizeDelta = new Vector2(cw, rowH);
                 coinCapRRt[r].anchoredPosition = new Vector2(zRight, y);
